@@ -8,8 +8,8 @@ namespace DboCertSetup.Core.Policy;
 /// </summary>
 public static class CertificatePins
 {
-    public const string PinnedRootSha256 = "6AA91DCDC78482456A0149FB94BDE465F7CBCC18C8FC7AD76011BEFDEAD5AB3E";
-    public const string ForbiddenServerSha256 = "F3F2FF9C18DF5BFA9DCE47E484B74FB71DD8C1EAF2AAF12B0107F20B5F136B88";
+    public const string PinnedRootSha256 = "753366C31DE3A91DF747D47E0C99915B59EBB6A19C7C8C6E1D9C13A7AE67DBA5";
+    public const string ForbiddenServerSha256 = "895337F75D0E65660DB442EEAE04F1B21738A773B85C3119BC22FDC32E94A138";
     public const string ExpectedRootCn = "TLS CA DR JSC Minenia";
     public const string AiaUrl = "http://cdp.bank.example/DRtls/aia/3410RAPK7A01.cer";
     public const string CrlUrl = "http://cdp.bank.example/DRtls/cdp/3410RAPK7A01.crl";
