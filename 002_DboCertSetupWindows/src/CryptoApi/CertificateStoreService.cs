@@ -31,23 +31,23 @@ public sealed class CertificateStoreService : ICertificateStoreService
         _ => throw AppException.Coded("VERIFY_KIND", "Неизвестный тип проверки."),
     };
 
-    public bool Contains(string store, string sha256) => ContainsIn(NativeMethods.CERT_SYSTEM_STORE_CURRENT_USER, store, sha256);
+    public bool Contains(string store, string sha256) => ContainsIn(NativeMethods.CertSystemStoreCurrentUser, store, sha256);
 
     /// <summary>Возвращает физическое хранилище ("CurrentUser/ROOT" или "LocalMachine/..."), в котором сертификат уже есть.</summary>
     public string? FindTrustLocation(string store, string sha256)
     {
         var s = store.ToUpperInvariant();
-        if (ContainsIn(NativeMethods.CERT_SYSTEM_STORE_CURRENT_USER, s, sha256))
+        if (ContainsIn(NativeMethods.CertSystemStoreCurrentUser, s, sha256))
             return "CurrentUser/" + s;
-        if (ContainsIn(NativeMethods.CERT_SYSTEM_STORE_LOCAL_MACHINE, s, sha256))
+        if (ContainsIn(NativeMethods.CertSystemStoreLocalMachine, s, sha256))
             return "LocalMachine/" + s;
 
         // Для «CA» достаточно и наличия в «Доверенных корневых центрах сертификации».
         if (s == "CA")
         {
-            if (ContainsIn(NativeMethods.CERT_SYSTEM_STORE_CURRENT_USER, "ROOT", sha256))
+            if (ContainsIn(NativeMethods.CertSystemStoreCurrentUser, "ROOT", sha256))
                 return "CurrentUser/ROOT";
-            if (ContainsIn(NativeMethods.CERT_SYSTEM_STORE_LOCAL_MACHINE, "ROOT", sha256))
+            if (ContainsIn(NativeMethods.CertSystemStoreLocalMachine, "ROOT", sha256))
                 return "LocalMachine/ROOT";
         }
         return null;
@@ -130,7 +130,7 @@ public sealed class CertificateStoreService : ICertificateStoreService
 
     private void Add(string store, ReadOnlySpan<byte> der)
     {
-        var h = OpenRegistryStore(store, NativeMethods.CERT_SYSTEM_STORE_CURRENT_USER, readOnly: false);
+        var h = OpenRegistryStore(store, NativeMethods.CertSystemStoreCurrentUser, readOnly: false);
         if (h == IntPtr.Zero)
         {
             // Запасной путь: реестровое хранилище не открылось — запись через .NET-хранилище.
@@ -146,7 +146,7 @@ public sealed class CertificateStoreService : ICertificateStoreService
         }
         try
         {
-            if (!NativeMethods.CertAddCertificateContextToStore(h, ctx, NativeMethods.CERT_STORE_ADD_REPLACE_EXISTING, IntPtr.Zero))
+            if (!NativeMethods.CertAddCertificateContextToStore(h, ctx, NativeMethods.CertStoreAddReplaceExisting, IntPtr.Zero))
             {
                 var error = Marshal.GetLastWin32Error();
                 _log?.Error($"Хранилище сертификатов. Добавление в CurrentUser/{store} отклонено. Код ошибки Windows: {error}.");
@@ -193,17 +193,17 @@ public sealed class CertificateStoreService : ICertificateStoreService
         var name = MapCryptStore(store);
         uint flags = location;
         if (readOnly)
-            flags |= NativeMethods.CERT_STORE_OPEN_EXISTING_FLAG | NativeMethods.CERT_STORE_READONLY_FLAG;
+            flags |= NativeMethods.CertStoreOpenExistingFlag | NativeMethods.CertStoreReadonlyFlag;
         var h = NativeMethods.CertOpenStore(NativeMethods.CertStoreProvSystemRegistry,
             0, IntPtr.Zero, flags, name);
-        if (h == IntPtr.Zero && !readOnly && location == NativeMethods.CERT_SYSTEM_STORE_CURRENT_USER)
+        if (h == IntPtr.Zero && !readOnly && location == NativeMethods.CertSystemStoreCurrentUser)
             h = NativeMethods.CertOpenStore(NativeMethods.CertStoreProvSystemRegistry,
-                0, IntPtr.Zero, NativeMethods.CERT_SYSTEM_STORE_CURRENT_USER, name);
+                0, IntPtr.Zero, NativeMethods.CertSystemStoreCurrentUser, name);
         return h;
     }
 
     private static string LocationCaption(uint location)
-        => location == NativeMethods.CERT_SYSTEM_STORE_LOCAL_MACHINE ? "LocalMachine" : "CurrentUser";
+        => location == NativeMethods.CertSystemStoreLocalMachine ? "LocalMachine" : "CurrentUser";
 
     private static string MapCryptStore(string store) => store.ToUpperInvariant() switch
     {

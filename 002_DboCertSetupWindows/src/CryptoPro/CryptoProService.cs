@@ -57,7 +57,7 @@ public sealed class CryptoProService : ICryptoProService
         return null;
     }
 
-    public (string Tone, string Status) FormatCspDetail(string version, bool? licenseOk)
+    public (string Base, string Detail) FormatCspDetail(string? version, bool? licenseOk)
     {
         // A blank version gives just "Установлен". Any licence state other than true gets tone
         // "warn".
