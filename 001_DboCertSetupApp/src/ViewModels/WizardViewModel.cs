@@ -929,7 +929,7 @@ public sealed class WizardViewModel : ObservableObject
             PersonalInspect? result;
             try
             {
-                result = await Task.Run(() => _personal.Inspect(bytes, listAllContainers: true));
+                result = await Task.Run(() => _personal.Inspect(bytes, quiet: true));
             }
             catch
             {

@@ -15,5 +15,15 @@ public enum ScreenId
     S8,
     M1,
     M2,
-    M3
+    M3,
+    CbTracks = S1,
+    SystemDiag = S2,
+    CbRootCert = S3,
+    CbRootInstalled = S4,
+    PersonalCertNoFile = S5,
+    PersonalCertOnToken = S6,
+    CbPersonalFinish = S8,
+    MincifryInfo = M1,
+    MincifryInstall = M2,
+    MincifryFinish = M3
 }

@@ -51,7 +51,7 @@ public sealed class CertificateWorkflow
 	}
 
 	/// <summary>Установка только после явного подтверждения: сначала диагностика — без КриптоПро CSP хранилища не меняются.</summary>
-	public async Task<InstallResult> InstallBankRootAsync(bool confirmed, CancellationToken ct)
+	public async Task<InstallResult> InstallBankRootAsync(bool confirmed, CancellationToken ct = default)
 	{
 		_log.Info($"Корневой сертификат банка. Установка. Начало. Подтверждение пользователя: {(confirmed ? "получено" : "не получено")}.");
 		try

@@ -74,7 +74,7 @@ public sealed class PersonalWorkflow
 	}
 
 	/// <summary>Импорт в выбранный контейнер после подтверждения и диагностики.</summary>
-	public async Task<InstallResult> ImportAsync(ReadOnlyMemory<byte> pemOrDer, string containerId, bool confirmed, CancellationToken ct)
+	public async Task<InstallResult> ImportAsync(ReadOnlyMemory<byte> pemOrDer, string containerId, bool confirmed, CancellationToken ct = default)
 	{
 		// The container id is masked before it reaches the log.
 		_log.Info($"Личный сертификат. Импорт. Начало. Подтверждение пользователя: {(confirmed ? "получено" : "не получено")}. Контейнер: {ContainerDedup.MaskContainerId(containerId)}.");
