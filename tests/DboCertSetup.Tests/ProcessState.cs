@@ -1,3 +1,5 @@
+using System.Runtime.InteropServices;
+
 namespace DboCertSetup.Tests;
 
 /// <summary>
@@ -9,13 +11,34 @@ public sealed class ProcessState
 {
     public const string Name = "process state";
 
-    /// <summary>Sets an environment variable for the test and puts the old value back on dispose.</summary>
+    /// <summary>
+    /// Sets an environment variable for the test and puts the old value back on dispose. On Linux
+    /// .NET keeps its own copy of the environment, so the native stand-in (stubs/winapi) is told
+    /// through libc as well.
+    /// </summary>
     public static IDisposable SetEnv(string name, string? value)
     {
         var old = Environment.GetEnvironmentVariable(name);
-        Environment.SetEnvironmentVariable(name, value);
-        return new Undo(() => Environment.SetEnvironmentVariable(name, old));
+        Set(name, value);
+        return new Undo(() => Set(name, old));
     }
+
+    private static void Set(string name, string? value)
+    {
+        Environment.SetEnvironmentVariable(name, value);
+        if (OperatingSystem.IsWindows())
+            return;
+        if (value is null)
+            unsetenv(name);
+        else
+            setenv(name, value, 1);
+    }
+
+    [DllImport("libc")]
+    private static extern int setenv(string name, string value, int overwrite);
+
+    [DllImport("libc")]
+    private static extern int unsetenv(string name);
 
     /// <summary>A fresh temporary folder, removed on dispose.</summary>
     public static string TempDir(out IDisposable cleanup)

@@ -22,6 +22,8 @@ public abstract class Workstation : IDisposable
         _undo.Add(cleanup);
         Data = Directory.CreateDirectory(Path.Combine(Dir, "data")).FullName;
         _undo.Add(ProcessState.SetEnv("XDG_DATA_HOME", Data));
+        Winapi = Directory.CreateDirectory(Path.Combine(Dir, "winapi")).FullName;
+        _undo.Add(ProcessState.SetEnv("DBO_WINAPI_ROOT", Winapi));
         Log = new SessionLog(Path.Combine(Data, "DboCertSetup", "logs", "session.log"));
         var policy = new CertificatePolicy();
         Store = new CertificateStoreService(Log);
@@ -35,6 +37,8 @@ public abstract class Workstation : IDisposable
 
     protected string Dir { get; }
     protected string Data { get; }
+    /// <summary>The state of the crypt32/advapi32 stand-in (stubs/winapi).</summary>
+    protected string Winapi { get; }
     protected SessionLog Log { get; }
     protected CertificateStoreService Store { get; }
     protected CryptoProService CryptoPro { get; }
@@ -46,7 +50,35 @@ public abstract class Workstation : IDisposable
 
     protected string LocalState => Path.Combine(Data, "Yandex", "YandexBrowser", "User Data", "Local State");
 
-    protected void Later(IDisposable undo) => _undo.Add(undo);
+    /// <summary>
+    /// CryptoPro CSP with or without its licence, and the CAdES plug-in: the program folders the
+    /// system check looks for are relative names on Linux, made in the working directory.
+    /// </summary>
+    protected void InstallCsp(bool licence)
+    {
+        Directory.CreateDirectory(Path.Combine(Winapi, "csp", "containers"));
+        if (licence)
+            File.WriteAllText(Path.Combine(Winapi, "csp", "license"), "4040A-00000-00000-00000-00000");
+        foreach (var folder in new[] { @"C:\Program Files\Crypto Pro\CSP", @"C:\Program Files (x86)\Crypto Pro\CAdES Browser Plug-in" })
+        {
+            Directory.CreateDirectory(folder);
+            _undo.Add(new Folder(folder));
+        }
+    }
+
+    /// <summary>A token's key container holding the certificate of its key (1 exchange, 2 signature).</summary>
+    protected void Token(string container, int keySpec, byte[] der)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(Winapi, "csp", "containers", container));
+        File.WriteAllBytes(Path.Combine(dir.FullName, keySpec + ".cer"), der);
+    }
+
+    protected string StoreDir(string location, string store) => Path.Combine(Winapi, "stores", location, store);
+
+    protected byte[][] StoreContent(string location, string store)
+        => Directory.Exists(StoreDir(location, store))
+            ? Directory.GetFiles(StoreDir(location, store), "*.cer").Order().Select(File.ReadAllBytes).ToArray()
+            : [];
 
     protected void InstallBrowser(string? localState)
     {
@@ -57,6 +89,11 @@ public abstract class Workstation : IDisposable
             Directory.CreateDirectory(Path.GetDirectoryName(LocalState)!);
             File.WriteAllText(LocalState, localState);
         }
+    }
+
+    private sealed class Folder(string path) : IDisposable
+    {
+        public void Dispose() => Directory.Delete(path);
     }
 
     public void Dispose()
