@@ -77,6 +77,7 @@ public sealed class CertificateStoreService : ICertificateStoreService
                 if (CertificatePins.DerSha256Hex(der) == sha256)
                 {
                     _log?.Debug($"Хранилище сертификатов. В «{caption}/{store.ToUpperInvariant()}» обнаружен сертификат. SHA-256: {sha256}.");
+                    NativeMethods.CertFreeCertificateContext(next);
                     return true;
                 }
             }

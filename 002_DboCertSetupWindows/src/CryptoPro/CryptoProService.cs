@@ -201,7 +201,9 @@ public sealed class CryptoProService : ICryptoProService
                 var end = Array.IndexOf<byte>(buf, 0, 0, (int)Math.Min(len, buf.Length));
                 if (end < 0) end = (int)len;
                 if (end == 0) continue;
-                var name = Encoding.UTF8.GetString(buf, 0, end);
+                // The name comes in the system ANSI code page; where that has no code page (not
+                // Windows) it is UTF-8.
+                var name = (CodePagesEncodingProvider.Instance.GetEncoding(0) ?? Encoding.UTF8).GetString(buf, 0, end);
                 yield return new ContainerInfo
                 {
                     Id = $"{provType}|{provider}|{name}|0",

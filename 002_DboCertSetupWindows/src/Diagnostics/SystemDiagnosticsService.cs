@@ -39,9 +39,10 @@ public sealed class SystemDiagnosticsService(
             $"Интерактивный сеанс: {(Environment.UserInteractive ? "да" : "нет")}.");
 
         var windows = ReadWindowsInfo();
-        // Only a 64-bit process on 64-bit Windows is reported as "x86_64". A 32-bit process on
-        // 64-bit Windows gets the runtime value instead, which blocks store changes.
+        // Only a 64-bit process on 64-bit x64 Windows is reported as "x86_64". A 32-bit process, or
+        // any process on ARM64 Windows, gets the runtime value instead, which blocks store changes.
         var arch = Environment.Is64BitOperatingSystem && Environment.Is64BitProcess
+                   && System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.X64
             ? "x86_64"
             : RuntimeArchitecture();
         log.Debug($"Проверка компонентов. Операционная система: «{windows.Label}». Архитектура: {arch}. {windows.Detail}");

@@ -50,7 +50,7 @@ public static class YandexGostParser
             var root = doc.RootElement;
             JsonElement ssl = default, tlsgost = default;
             var hasSsl = root.ValueKind == JsonValueKind.Object && root.TryGetProperty("ssl", out ssl);
-            var hasTlsGost = hasSsl && ssl.TryGetProperty("tlsgost", out tlsgost);
+            var hasTlsGost = hasSsl && ssl.ValueKind == JsonValueKind.Object && ssl.TryGetProperty("tlsgost", out tlsgost);
 
             string? fields = null;
             bool? hasProvider = null;
@@ -149,14 +149,14 @@ public static class YandexGostParser
             return null;
         }
 
-        if (root.TryGetProperty("ssl", out var ssl)
-            && ssl.TryGetProperty("tlsgost", out var nested)
+        if (root.TryGetProperty("ssl", out var ssl) && ssl.ValueKind == JsonValueKind.Object
+            && ssl.TryGetProperty("tlsgost", out var nested) && nested.ValueKind == JsonValueKind.Object
             && nested.TryGetProperty("enabled", out var node))
         {
             return node;
         }
 
-        if (root.TryGetProperty("tlsgost", out var legacy)
+        if (root.TryGetProperty("tlsgost", out var legacy) && legacy.ValueKind == JsonValueKind.Object
             && legacy.TryGetProperty("enabled", out var node2))
         {
             return node2;
