@@ -28,11 +28,6 @@ static int container_dir(const struct dirent *d)
     return d->d_name[0] != '.' && (d->d_type == DT_DIR || d->d_type == DT_UNKNOWN);
 }
 
-static int by_name(const struct dirent **a, const struct dirent **b)
-{
-    return strcmp((*a)->d_name, (*b)->d_name);
-}
-
 static void free_names(Prov *p)
 {
     for (int i = 0; i < p->count; i++) free(p->names[i]);
@@ -100,7 +95,7 @@ int CryptGetProvParam(Prov *hProv, uint32_t dwParam, unsigned char *pbData, uint
         if ((dwFlags & CRYPT_FIRST) || !hProv->names) {
             free_names(hProv);
             sprintf(path, "%s/containers", hProv->csp);
-            hProv->count = scandir(path, &hProv->names, container_dir, by_name);
+            hProv->count = scandir(path, &hProv->names, container_dir, alphasort);
             if (hProv->count < 0) hProv->count = 0, hProv->names = NULL;
         }
         free(path);

@@ -56,11 +56,6 @@ static int is_cer(const struct dirent *d)
     return d->d_name[0] != '.' && n > 4 && strcmp(d->d_name + n - 4, ".cer") == 0;
 }
 
-static int by_name(const struct dirent **a, const struct dirent **b)
-{
-    return strcmp((*a)->d_name, (*b)->d_name);
-}
-
 static void free_names(Store *s)
 {
     for (int i = 0; i < s->count; i++) free(s->names[i]);
@@ -172,7 +167,7 @@ Cert *CertEnumCertificatesInStore(Store *hCertStore, Cert *pPrevCertContext)
         CertFreeCertificateContext(pPrevCertContext);
     } else {
         free_names(hCertStore);
-        hCertStore->count = scandir(hCertStore->dir, &hCertStore->names, is_cer, by_name);
+        hCertStore->count = scandir(hCertStore->dir, &hCertStore->names, is_cer, alphasort);
         if (hCertStore->count < 0) hCertStore->count = 0, hCertStore->names = NULL;
     }
     for (; i < hCertStore->count; i++) {
