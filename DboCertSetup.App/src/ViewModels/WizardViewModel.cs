@@ -6,7 +6,7 @@ using Microsoft.Win32;
 
 namespace DboCertSetup.App.ViewModels;
 
-/// <summary>Основной мастер одного окна (S1–S7).</summary>
+/// <summary>Основной мастер одного окна.</summary>
 public sealed class WizardViewModel : ObservableObject
 {
     private readonly CertificateWorkflow _bank;
@@ -81,7 +81,7 @@ public sealed class WizardViewModel : ObservableObject
         // Going on is refused while an error code is still shown on this screen.
         ContinueToPersonalCommand = new RelayCommand(() => Click("К личному сертификату", () => SetScreen(ScreenId.PersonalCertNoFile)), () => !IsBusy && string.IsNullOrEmpty(_errorCode));
         BackFromPersonalCommand = new RelayCommand(() => Click("Назад", BackFromPersonal), () => !IsBusy);
-        BackFromInstallCommand = new RelayCommand(() => Click("Назад", RefreshRootAndShowS3), () => !IsBusy);
+        BackFromInstallCommand = new RelayCommand(() => Click("Назад", RefreshRootAndShowPreview), () => !IsBusy);
         BackFromMincInstallCommand = new RelayCommand(() => Click("Назад", () => SetScreen(ScreenId.MincifryInfo)), () => !IsBusy);
         PickFileCommand = new RelayCommand(() => ClickAsync("Выбрать файл", PickFileAsync), () => !IsBusy);
         BackToFileCommand = new RelayCommand(() => Click("Другой файл", () => SetScreen(ScreenId.PersonalCertNoFile)), () => !IsBusy);
@@ -413,12 +413,12 @@ public sealed class WizardViewModel : ObservableObject
     {
         await Run(() =>
         {
-            RefreshRootAndShowS3();
+            RefreshRootAndShowPreview();
             return Task.CompletedTask;
         });
     }
 
-    private void RefreshRootAndShowS3()
+    private void RefreshRootAndShowPreview()
     {
         _root = _bank.PreviewBankRoot();
         // The tick is reset each time the preview loads, so a new install always needs a fresh

@@ -1,6 +1,6 @@
 namespace DboCertSetup.Core.Errors;
 
-/// <summary>Пользовательские ошибки установщика (коды из §17 плана — Coded).</summary>
+/// <summary>Пользовательские ошибки установщика с кодом (Coded).</summary>
 public sealed class AppException : Exception
 {
     /// <summary>

@@ -2,7 +2,7 @@ using DboCertSetup.Core.Models;
 
 namespace DboCertSetup.Core.Policy;
 
-/// <summary>Правила параметра/роли из плана §3.2 и §10.3.</summary>
+/// <summary>Правила разбора сертификата и его роли.</summary>
 public interface ICertificatePolicy
 {
     /// <summary>

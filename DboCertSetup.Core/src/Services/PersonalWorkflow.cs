@@ -4,7 +4,7 @@ using DboCertSetup.Core.Errors;
 using DboCertSetup.Core.Models;
 using DboCertSetup.Core.Policy;
 
-/// <summary>Сценарий проверки и импорта личного сертификата ДБО (этап 4).</summary>
+/// <summary>Сценарий проверки и импорта личного сертификата ДБО.</summary>
 public sealed class PersonalWorkflow
 {
 	private readonly ICertificatePolicy _policy;

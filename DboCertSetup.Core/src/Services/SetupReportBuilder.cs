@@ -139,21 +139,21 @@ public sealed class SetupReportInput
 		init;
 	}
 
-	/// <summary>Корневой сертификат банка (этап 1, если был выполнен).</summary>
+	/// <summary>Корневой сертификат банка, если его предпросмотр был выполнен.</summary>
 	public RootPreview? Root
 	{
 		get;
 		init;
 	}
 
-	/// <summary>Проверка личного сертификата (этап 4, если была выполнена).</summary>
+	/// <summary>Проверка личного сертификата, если была выполнена.</summary>
 	public PersonalInspect? Personal
 	{
 		get;
 		init;
 	}
 
-	/// <summary>Импорт личного сертификата (этап 4) выполнен.</summary>
+	/// <summary>Импорт личного сертификата выполнен.</summary>
 	public bool PersonalImported
 	{
 		get;
