@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using DboCertSetup.Core.Errors;
 using DboCertSetup.Core.Models;
 using DboCertSetup.Core.Services;
+using DboCertSetup.Windows.Diagnostics;
 using Microsoft.Win32;
 
 namespace DboCertSetup.App.ViewModels;
@@ -282,7 +283,7 @@ public sealed class WizardViewModel : ObservableObject
     /// <summary>
     /// With no diagnose result, the manual settings path is shown as the hint.
     /// </summary>
-    public string GostTlsHint => _diagnose?.GostTlsPath ?? SystemDiagnosticsServicePath();
+    public string GostTlsHint => _diagnose?.GostTlsPath ?? SystemDiagnosticsService.GostTlsPath;
 
     public bool ConfirmRoot
     {
@@ -1100,7 +1101,4 @@ public sealed class WizardViewModel : ObservableObject
             : ScreenId.CbRootCert;
         SetScreen(s);
     }
-
-    private static string SystemDiagnosticsServicePath() =>
-        "Настройки → Системные → Сеть → «Подключаться к сайтам, использующим шифрование по ГОСТ»";
 }

@@ -144,7 +144,7 @@ public sealed class MincifryWorkflow
 			"Russian Trusted Root CA",
 			"ROOT",
 			"Доверенные корневые центры сертификации",
-			"D26D2D0231B7C39F92CC738512BA54103519E4405D68B5BD703E9788CA8ECF31",
+			CertificatePins.MincifryRootSha256,
 			Root: true,
 			Der: EmbeddedCertificates.MincifryRootDer);
 
@@ -153,7 +153,7 @@ public sealed class MincifryWorkflow
 			"Russian Trusted Sub CA",
 			"CA",
 			"Промежуточные центры сертификации",
-			"BBBDE2103E790B999EC62BD03CF625A5A2E7C316E10AFE6A490EEDEAD8B3FD9B",
+			CertificatePins.MincifrySubSha256,
 			Root: false,
 			Der: EmbeddedCertificates.MincifrySubDer);
 
@@ -162,7 +162,7 @@ public sealed class MincifryWorkflow
 			"Russian Trusted Sub CA 2024",
 			"CA",
 			"Промежуточные центры сертификации",
-			"2155785036C900DBB5F1BB2A1569C80C55595BD6BF94867A29BBDDBC7D88A3F2",
+			CertificatePins.MincifrySub2024Sha256,
 			Root: false,
 			Der: EmbeddedCertificates.MincifrySub2024Der);
 	}

@@ -13,7 +13,7 @@ namespace DboCertSetup.Windows.CryptoApi;
 /// </summary>
 public sealed class CertificateStoreService : ICertificateStoreService
 {
-    private const uint X509AndPkcs7Encoding = 0x00010001;
+    private const uint X509AndPkcs7Encoding = NativeMethods.X509AsnEncoding | NativeMethods.Pkcs7AsnEncoding;
 
     private readonly ISessionLog? _log;
 
