@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using DboCertSetup.Core.Models;
 using DboCertSetup.Core.Services;
 using DboCertSetup.Windows.Yandex;
@@ -42,7 +43,7 @@ public sealed class SystemDiagnosticsService(
         // Only a 64-bit process on 64-bit x64 Windows is reported as "x86_64". A 32-bit process, or
         // any process on ARM64 Windows, gets the runtime value instead, which blocks store changes.
         var arch = Environment.Is64BitOperatingSystem && Environment.Is64BitProcess
-                   && System.Runtime.InteropServices.RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.X64
+                   && RuntimeInformation.OSArchitecture == Architecture.X64
             ? "x86_64"
             : RuntimeArchitecture();
         log.Debug($"Проверка компонентов. Операционная система: «{windows.Label}». Архитектура: {arch}. {windows.Detail}");
@@ -411,18 +412,15 @@ public sealed class SystemDiagnosticsService(
         }
     }
 
-    private static string RuntimeArchitecture() =>
-        RuntimeInformationCompat();
-
-    private static string RuntimeInformationCompat()
+    private static string RuntimeArchitecture()
     {
         // A 32-bit process on Windows is always reported as "x86", whatever the OS bitness.
         if (OperatingSystem.IsWindows() && !Environment.Is64BitProcess)
         {
-            return Environment.Is64BitOperatingSystem ? "x86" : "x86";
+            return "x86";
         }
 
         // The enum name is lowercased, so values like "x64" or "arm64" never equal "x86_64".
-        return System.Runtime.InteropServices.RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
+        return RuntimeInformation.ProcessArchitecture.ToString().ToLowerInvariant();
     }
 }
