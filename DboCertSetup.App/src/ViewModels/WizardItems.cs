@@ -1,4 +1,3 @@
-using DboCertSetup.App.ViewModels;
 using DboCertSetup.Core.Models;
 
 namespace DboCertSetup.App.ViewModels;
@@ -21,10 +20,10 @@ public sealed class StepItem
 /// <summary>Строка на экране проверки компонентов (зелёный ✓ / жёлтый ! / красный ×).</summary>
 public sealed class CheckItem
 {
-    public required string Icon   { get; init; } = "";   // ✓ / ! / × / …
-    public required string Kind   { get; init; } = "ok"; // ok | warn | error | info
-    public required string Title  { get; init; } = "";
-    public required string Detail { get; init; } = "";
+    public required string Icon   { get; init; }   // ✓ / ! / × / …
+    public required string Kind   { get; init; }   // ok | warn | error | info
+    public required string Title  { get; init; }
+    public required string Detail { get; init; }
 
     /// <summary>
     /// Any state other than ok, warn or error, including info, gets the ellipsis icon, while Kind
