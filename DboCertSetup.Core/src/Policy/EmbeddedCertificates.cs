@@ -1,5 +1,5 @@
-using System.Reflection;
 using System.Text;
+using DboCertSetup.Core.Errors;
 
 namespace DboCertSetup.Core.Policy;
 
@@ -51,7 +51,7 @@ public static class PemConverter
             // input that is not PEM is refused.
             if (pemOrDer.Length > 0 && pemOrDer[0] == 0x30)
                 return pemOrDer.ToArray();
-            throw Errors.AppException.Coded("CERT_FORMAT", "Ожидался PEM или DER сертификата X.509.");
+            throw AppException.Coded("CERT_FORMAT", "Ожидался PEM или DER сертификата X.509.");
         }
 
         // Drops every line starting with five dashes (header and footer) and joins the rest into
@@ -76,19 +76,19 @@ public static class PemConverter
             // nothing.
             if (bytes[i] == '=')
                 break;
-            var a = Base64Value(bytes[i]) ?? throw Errors.AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
+            var a = Base64Value(bytes[i]) ?? throw AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
             if (i + 1 >= bytes.Length || bytes[i + 1] == '=')
                 break;
-            var b = Base64Value(bytes[i + 1]) ?? throw Errors.AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
+            var b = Base64Value(bytes[i + 1]) ?? throw AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
             output.Add((byte)((a << 2) | (b >> 4)));
             if (i + 2 >= bytes.Length || bytes[i + 2] == '=')
                 break;
-            var c = Base64Value(bytes[i + 2]) ?? throw Errors.AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
+            var c = Base64Value(bytes[i + 2]) ?? throw AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
             // The byte cast drops the bits already emitted and keeps only the low four bits of b.
             output.Add((byte)((b << 4) | (c >> 2)));
             if (i + 3 >= bytes.Length || bytes[i + 3] == '=')
                 break;
-            var d = Base64Value(bytes[i + 3]) ?? throw Errors.AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
+            var d = Base64Value(bytes[i + 3]) ?? throw AppException.Coded("CERT_FORMAT", "Повреждённый PEM.");
             output.Add((byte)((c << 6) | d));
         }
 

@@ -12,9 +12,8 @@ public static class SpkiExtractor
         try
         {
             var cert = new AsnReader(certificateDer, AsnEncodingRules.DER);
-            var top = new AsnReader(cert.ReadSequence().ReadEncodedValue(), AsnEncodingRules.DER);
-            // tbs now reads the fields of TBSCertificate.
-            var tbs = top.ReadSequence();
+            // tbs reads the fields of TBSCertificate.
+            var tbs = cert.ReadSequence().ReadSequence();
             // The version field is an optional [0] and is present only in v2 and v3 certificates.
             if (tbs.PeekTag().HasSameClassAndValue(new Asn1Tag(TagClass.ContextSpecific, 0, true)))
                 tbs.ReadEncodedValue();

@@ -24,7 +24,7 @@ public sealed class MincifryWorkflow
 		_log.Info("Сертификаты Минцифры. Предпросмотр. Начало.");
 		try
 		{
-			var preview = this.BuildPreview();
+			var preview = BuildPreview();
 			_log.Info($"Сертификаты Минцифры. Предпросмотр выполнен. Всего: {preview.Items.Count}. Уже установлены: {preview.Items.Count(i => i.AlreadyInstalled)}.");
 			return preview;
 		}
@@ -68,7 +68,7 @@ public sealed class MincifryWorkflow
 
 			// Rebuilt from the stores, so the result reflects what the stores now hold rather than
 			// what was attempted.
-			var preview = this.BuildPreview();
+			var preview = BuildPreview();
 			_log.Info($"Сертификаты Минцифры. Установка выполнена. Уже установлены: {preview.Items.Count(i => i.AlreadyInstalled)}.");
 			return preview;
 		}

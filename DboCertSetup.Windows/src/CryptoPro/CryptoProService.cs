@@ -266,7 +266,7 @@ public sealed class CryptoProService : ICryptoProService
 
     // DER of the container key's certificate (KP_CERTIFICATE), or null when CryptoPro
     // has no certificate for it.
-    private static byte[] ContainerCert(ContainerRef r, uint keySpec, bool silent)
+    private static byte[]? ContainerCert(ContainerRef r, uint keySpec, bool silent)
     {
         uint flags = silent ? NativeMethods.CryptSilent : 0u;
         if (!NativeMethods.CryptAcquireContext(out var hprov, r.Container, r.Provider, r.ProvType, flags))
@@ -343,7 +343,7 @@ public sealed class CryptoProService : ICryptoProService
         public uint KeySpec { get; set; }
     }
 
-    private static ContainerRef ParseId(string id)
+    private static ContainerRef? ParseId(string id)
     {
         var parts = id.Split('|', 4);
         // Null when there are fewer than 3 parts, a non-numeric type, or an empty provider or

@@ -45,7 +45,7 @@ internal static class NativeMethods
     /// </summary>
     [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     public static extern bool CryptAcquireContext(
-        out nint hProv, string pszContainer, string pszProvider, uint dwProvType, uint dwFlags);
+        out nint hProv, string? pszContainer, string pszProvider, uint dwProvType, uint dwFlags);
 
     [DllImport("advapi32.dll", SetLastError = true)]
     public static extern bool CryptReleaseContext(nint hProv, uint dwFlags);
@@ -65,7 +65,7 @@ internal static class NativeMethods
 
     [DllImport("advapi32.dll", SetLastError = true)]
     public static extern bool CryptGetKeyParam(
-        nint hKey, uint dwParam, [Out] byte[] pbData, ref uint pdwDataLen, uint dwFlags);
+        nint hKey, uint dwParam, [Out] byte[]? pbData, ref uint pdwDataLen, uint dwFlags);
 
     [DllImport("crypt32.dll", SetLastError = true)]
     public static extern nint CertCreateCertificateContext(uint dwCertEncodingType, byte[] pbCertEncoded, int cbCertEncoded);
