@@ -13,16 +13,16 @@ public sealed class DiagnoseReport
 
     public required IReadOnlyList<ComponentStatus> Components { get; init; }
 
-    /// <summary>Путь к файлу <c>ssl.tlsgost</c> в профиле Yandex.</summary>
+    /// <summary>Где в настройках Яндекс Браузера ГОСТ TLS включается вручную.</summary>
     public required string GostTlsPath { get; init; }
 
-    /// <summary>Включён ли ГОСТ TLS v1.2 (<c>ssl.tlsgost</c>). Источник: <c>Yandex.exe --parser</c>.</summary>
+    /// <summary>Включён ли ГОСТ TLS v1.2 (<c>ssl.tlsgost</c>). Источник: файл <c>Local State</c> профиля.</summary>
     public bool? GostTlsEnabled { get; init; }
 
     /// <summary>Файл состояния Yandex найден.</summary>
     public bool GostLocalStateFound { get; init; }
 
-    /// <summary>В local_state есть блок <c>ssl.tlsgost</c>.</summary>
+    /// <summary>В <c>Local State</c> есть блок <c>ssl.tlsgost</c>.</summary>
     public bool GostHasTlsBlock { get; init; }
 
     /// <summary>

@@ -1,7 +1,7 @@
 namespace DboCertSetup.Core.Models;
 
 /// <summary>
-/// Состояние ГОСТ-TLS из ответа Yandex parser (источник истины).
+/// Состояние ГОСТ TLS из файла Local State Яндекс Браузера (источник истины).
 /// </summary>
 public sealed class GostTlsSnapshot
 {

@@ -352,7 +352,7 @@ public static class YandexGostParser
         => text.Length > 80 ? text[..80] + "…" : text;
 }
 
-/// <summary>Разбор ответа parser на <c>local_state</c>.</summary>
+/// <summary>Разбор файла <c>Local State</c>.</summary>
 public sealed record GostFlagProbe(
     bool JsonOk,
     bool HasSsl,
