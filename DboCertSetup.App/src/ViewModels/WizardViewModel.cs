@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.Windows.Threading;
 using DboCertSetup.Core.Errors;
 using DboCertSetup.Core.Models;
 using DboCertSetup.Core.Services;
@@ -66,7 +67,7 @@ public sealed class WizardViewModel : ObservableObject
 
         // The polling interval. Each tick makes a quiet scan, which itself does nothing unless the
         // token screen is waiting.
-        _tokenWatch = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
+        _tokenWatch = new DispatcherTimer { Interval = TimeSpan.FromSeconds(2.5) };
         _tokenWatch.Tick += async (_, _) => await ScanPersonalContainersQuietAsync();
 
         GoHomeCommand = new RelayCommand(() => Click(CurrentScreen == ScreenId.MincifryFinish ? "К выбору задачи" : "Назад", () => SetScreen(ScreenId.Home)), () => !IsBusy);
@@ -840,7 +841,7 @@ public sealed class WizardViewModel : ObservableObject
 
     // ---------------- ожидание носителя / непрерывная проверка ----------------
 
-    private readonly System.Windows.Threading.DispatcherTimer _tokenWatch;
+    private readonly DispatcherTimer _tokenWatch;
     private bool _tokenScanRunning;
 
     // Устройство только что сообщило, что его состав изменился — это событие может прийти
@@ -865,7 +866,7 @@ public sealed class WizardViewModel : ObservableObject
         // the latest one goes on to scan. Example: notifications at 0 s and 1.0 s get generations
         // 1 and 2. The first wakes at 1.5 s, finds 2, and quits; the second scans at 2.5 s. So a
         // burst of device events ends in one read.
-        var gen = System.Threading.Interlocked.Increment(ref _tokenRescanGen);
+        var gen = Interlocked.Increment(ref _tokenRescanGen);
 #pragma warning disable CS4014
         // The call is not awaited, so the caller returns at once. The delayed task handles its own
         // outcome, and ScanPersonalContainersQuietAsync swallows read failures.
@@ -878,7 +879,7 @@ public sealed class WizardViewModel : ObservableObject
         _tokenWatch.Stop();
         // Bumping the generation cancels any delayed rescan still waiting. Stopping the timer
         // alone would leave those tasks free to scan after the window is meant to be idle.
-        System.Threading.Interlocked.Increment(ref _tokenRescanGen);
+        Interlocked.Increment(ref _tokenRescanGen);
     }
 
     private bool CanRescanPersonal() =>
@@ -888,7 +889,7 @@ public sealed class WizardViewModel : ObservableObject
     {
         // Нажатие вручную полностью заменяет проверку: отложенный повтор, запущенный от
         // устройства раньше, уже не имеет смысла.
-        System.Threading.Interlocked.Increment(ref _tokenRescanGen);
+        Interlocked.Increment(ref _tokenRescanGen);
         await ScanPersonalContainersQuietAsync();
     }
 

@@ -81,25 +81,25 @@ public sealed class CryptoProService : ICryptoProService
 
         // The entered container name is a hint, not an order, so confirm against
         // CryptoPro's own container list (public-key match).
-        var k = CertificateParser.PublicKeyDer(der);
-        var refC = ParseId(containerId);
+        var spki = CertificateParser.PublicKeyDer(der);
+        var container = ParseId(containerId);
         // The hint is kept only if its own key matches. Otherwise the first matching container
         // from a full scan is used, in GostProviders order.
-        if (refC is null || MatchingKeySpec(refC, k) is null)
+        if (container is null || MatchingKeySpec(container, spki) is null)
         {
-            refC = MarkMatches(EnumAllContainers(), der)
+            container = MarkMatches(EnumAllContainers(), der)
                 .Where(c => c.MatchesPublicKey)
                 .Select(c => ParseId(c.Id))
                 .FirstOrDefault(x => x is not null);
         }
-        if (refC is null)
+        if (container is null)
         {
             throw AppException.Coded("NO_MATCHING_CONTAINER",
                 "КриптоПро не нашло контейнер с тем же открытым ключом. Подключите носитель, который видит КриптоПро.");
         }
         // 0 means the spec was not determined. The fallback is 1, the key-exchange key, which is
         // also tried first by MatchingKeySpec.
-        if (refC.KeySpec == 0) refC.KeySpec = MatchingKeySpec(refC, k) ?? 1;
+        if (container.KeySpec == 0) container.KeySpec = MatchingKeySpec(container, spki) ?? 1;
 
         // Bind the exact certificate object to that container key via CryptoPro CSP.
         const uint encoding = NativeMethods.X509AsnEncoding | NativeMethods.Pkcs7AsnEncoding;
@@ -112,13 +112,13 @@ public sealed class CryptoProService : ICryptoProService
             // user's key set.
             var info = new NativeMethods.CryptKeyProvInfo
             {
-                pwszContainerName = refC.Container,
-                pwszProvName = refC.Provider,
-                dwProvType = refC.ProvType,
+                pwszContainerName = container.Container,
+                pwszProvName = container.Provider,
+                dwProvType = container.ProvType,
                 dwFlags = 0,
                 cProvParam = 0,
                 rgProvParam = 0,
-                dwKeySpec = refC.KeySpec
+                dwKeySpec = container.KeySpec
             };
             if (!NativeMethods.CertSetCertificateContextProperty(
                     ctx, NativeMethods.CertKeyProvInfoPropId, 0, ref info))
